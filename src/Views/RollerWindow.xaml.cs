@@ -124,6 +124,7 @@ public partial class RollerWindow : Window
         };
         IsVisibleChanged += RollerWindow_IsVisibleChanged;
         _audio.DevicesChanged += Audio_DevicesChanged;
+        _audio.DefaultDeviceChanged += Audio_DevicesChanged;
         _audio.VolumeChanged += Audio_VolumeChanged;
         _settings.SettingsChanged += Settings_SettingsChanged;
         SystemEvents.UserPreferenceChanged += SystemEvents_UserPreferenceChanged;
@@ -1864,6 +1865,7 @@ public partial class RollerWindow : Window
         }
         IsVisibleChanged -= RollerWindow_IsVisibleChanged;
         _audio.DevicesChanged -= Audio_DevicesChanged;
+        _audio.DefaultDeviceChanged -= Audio_DevicesChanged;
         _audio.VolumeChanged -= Audio_VolumeChanged;
         _settings.SettingsChanged -= Settings_SettingsChanged;
         SystemEvents.UserPreferenceChanged -= SystemEvents_UserPreferenceChanged;

@@ -1,0 +1,9 @@
+namespace AudioRoller.Models;
+
+public enum AudioDeviceKind
+{
+    Speaker,
+    Headphones,
+    Bluetooth,
+    Display
+}

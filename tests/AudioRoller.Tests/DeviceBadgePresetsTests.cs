@@ -1,0 +1,26 @@
+using AudioRoller.Models;
+
+namespace AudioRoller.Tests;
+
+public sealed class DeviceBadgePresetsTests
+{
+    [Theory]
+    [InlineData("bluetooth", "Bluetooth")]
+    [InlineData("HDMI", "HDMI")]
+    [InlineData("NoSuchBadge", "Auto")]
+    [InlineData(null, "Auto")]
+    public void FindMatchesKeysIgnoringCaseAndFallsBackToAuto(string? key, string expected)
+    {
+        Assert.Equal(expected, DeviceBadgePresets.Find(key).Key);
+    }
+
+    [Theory]
+    [InlineData("USB", "Speakers (Realtek(R) Audio)", "USB")]
+    [InlineData(null, "Speakers (Realtek(R) Audio)", "Realtek")]
+    [InlineData("Auto", "Headphones (BOSE QC45)", "Bose")]
+    [InlineData(null, "Speakers (Generic)", "Auto")]
+    public void ForOutputPrefersTheSavedPresetThenTheBrandInTheName(string? saved, string deviceName, string expected)
+    {
+        Assert.Equal(expected, DeviceBadgePresets.ForOutput(saved, deviceName).Key);
+    }
+}
