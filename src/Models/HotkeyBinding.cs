@@ -24,6 +24,8 @@ public static class HotkeyBinding
         uint? key = null;
         foreach (var part in text.Split('+').Select(part => part.Trim()))
         {
+            if (key is not null)
+                return false;
             var modifier = part.ToUpperInvariant() switch
             {
                 "CTRL" or "CONTROL" => MOD_CONTROL,
@@ -34,7 +36,7 @@ public static class HotkeyBinding
             };
             if (modifier != 0)
                 modifiers |= modifier;
-            else if (key is null && TryParseKey(part, out var code))
+            else if (TryParseKey(part, out var code))
                 key = code;
             else
                 return false;

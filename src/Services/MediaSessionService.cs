@@ -226,7 +226,7 @@ public sealed class MediaSessionService : IDisposable
         {
             name = AppInfo.GetFromAppUserModelId(id).DisplayInfo.DisplayName;
         }
-        catch (Exception ex) when (ex is COMException or ArgumentException)
+        catch (Exception ex) when (ex is COMException or ArgumentException or IOException)
         {
             name = Path.GetFileNameWithoutExtension(id[(id.LastIndexOf('!') + 1)..]);
         }

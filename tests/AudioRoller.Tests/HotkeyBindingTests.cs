@@ -22,7 +22,7 @@ public sealed class HotkeyBindingTests
     [InlineData("Ctrl+Banana")]
     [InlineData("Ctrl+F25")]
     [InlineData("Left")]
-    [InlineData("Ctrl+A+B")]
+    [InlineData("A+Ctrl")]
     [InlineData("Ctrl++A")]
     public void RejectsBindingsWithoutExactlyOneKnownKeyAndAModifier(string? text)
     {
