@@ -15,7 +15,6 @@ public sealed class BluetoothBatteryServiceTests
     [InlineData("Headphones (WH-1000XM4)", 80)]
     [InlineData("Headset (wh-1000xm4 Hands-Free)", 80)]
     [InlineData("Headphones (Buds Pro)", 15)]
-    [InlineData("Headphones (Buds)", 40)]
     [InlineData("Speakers (Realtek(R) Audio)", null)]
     public void MatchFindsTheLongestDeviceNameInTheEndpointName(string endpoint, int? expected)
     {

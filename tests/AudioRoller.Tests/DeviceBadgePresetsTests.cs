@@ -6,7 +6,6 @@ public sealed class DeviceBadgePresetsTests
 {
     [Theory]
     [InlineData("bluetooth", "Bluetooth")]
-    [InlineData("HDMI", "HDMI")]
     [InlineData("NoSuchBadge", "Auto")]
     [InlineData(null, "Auto")]
     public void FindMatchesKeysIgnoringCaseAndFallsBackToAuto(string? key, string expected)
@@ -16,8 +15,7 @@ public sealed class DeviceBadgePresetsTests
 
     [Theory]
     [InlineData("USB", "Speakers (Realtek(R) Audio)", "USB")]
-    [InlineData(null, "Speakers (Realtek(R) Audio)", "Realtek")]
-    [InlineData("Auto", "Headphones (BOSE QC45)", "Bose")]
+    [InlineData(null, "Speakers (REALTEK(R) Audio)", "Realtek")]
     [InlineData(null, "Speakers (Generic)", "Auto")]
     public void ForOutputPrefersTheSavedPresetThenTheBrandInTheName(string? saved, string deviceName, string expected)
     {

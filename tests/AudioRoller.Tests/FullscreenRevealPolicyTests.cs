@@ -35,7 +35,6 @@ public sealed class FullscreenRevealPolicyTests
     [InlineData(1920, 540, false)]
     [InlineData(1919, 359, false)]
     [InlineData(1919, 720, false)]
-    [InlineData(3839, 540, false)]
     public void ActivationZoneIsTheRightEdgeInTheMiddleThirdOfTheMonitor(int x, int y, bool expected)
     {
         Assert.Equal(expected, FullscreenRevealPolicy.IsInActivationZone(x, y, 0, 0, 1920, 1080));

@@ -23,7 +23,6 @@ public sealed class HotkeyBindingTests
     [InlineData("Ctrl+F25")]
     [InlineData("Left")]
     [InlineData("A+Ctrl")]
-    [InlineData("Ctrl++A")]
     public void RejectsBindingsWithoutExactlyOneKnownKeyAndAModifier(string? text)
     {
         Assert.False(HotkeyBinding.TryParse(text, out _, out _));

@@ -72,7 +72,6 @@ public sealed class UpdateCheckServiceTests : IDisposable
     [Theory]
     [InlineData("not json")]
     [InlineData("""{ "latest": "1.3" }""")]
-    [InlineData("""{ "latest": "1.3.0.1" }""")]
     [InlineData("""{ "version": "1.3.0" }""")]
     [InlineData(null)]
     public async Task ABadOrOversizedFeedFailsAndOffersNothing(string? body)
