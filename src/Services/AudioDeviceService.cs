@@ -51,7 +51,7 @@ public sealed class AudioDeviceService : IDisposable
 
     public int GetMasterVolumePercent()
     {
-        var volume = DefaultOutputVolume(CreateEnumerator());
+        var volume = DefaultOutputVolume();
         return volume == null ? -1 : (int)Math.Round(volume.GetMasterVolumeLevelScalar() * 100);
     }
 
@@ -160,9 +160,9 @@ public sealed class AudioDeviceService : IDisposable
         return (IAudioEndpointVolume)device.Activate(ref iid, CLSCTX_ALL, 0);
     }
 
-    private static IAudioEndpointVolume? DefaultOutputVolume(IMMDeviceEnumerator enumerator)
+    private static IAudioEndpointVolume? DefaultOutputVolume()
     {
-        var hr = enumerator.GetDefaultAudioEndpoint(EDataFlow.Render, ERole.Console, out var device);
+        var hr = CreateEnumerator().GetDefaultAudioEndpoint(EDataFlow.Render, ERole.Console, out var device);
         if (hr == E_NOTFOUND)
             return null;
         Marshal.ThrowExceptionForHR(hr);
@@ -170,7 +170,7 @@ public sealed class AudioDeviceService : IDisposable
     }
 
     private static IAudioEndpointVolume RequireDefaultOutputVolume() =>
-        DefaultOutputVolume(CreateEnumerator()) ?? throw new InvalidOperationException("No playback device is active.");
+        DefaultOutputVolume() ?? throw new InvalidOperationException("No playback device is active.");
 
     private void SetVolume(Func<int, int> target)
     {
@@ -188,7 +188,7 @@ public sealed class AudioDeviceService : IDisposable
                 if (_disposed)
                     return;
                 UnfollowVolume();
-                _followedVolume = DefaultOutputVolume(CreateEnumerator());
+                _followedVolume = DefaultOutputVolume();
                 _followedVolume?.RegisterControlChangeNotify(_volumeCallback);
             }
         }
