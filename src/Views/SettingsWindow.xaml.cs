@@ -30,7 +30,6 @@ public partial class SettingsWindow : Window
         DesignBox.ItemsSource = RollerAppearance.Designs;
         PlacementBox.ItemsSource = new[] { "TaskbarAuto", "Taskbar", "TaskbarLeft", "AboveTray", "TopLeft", "TopCenter", "TopRight", "BottomLeft", "BottomCenter", "BottomRight" };
         MiniPlayerModeBox.ItemsSource = new[] { "AutoHide", "MediaActive", "Pinned" };
-        FullscreenRevealCornerBox.ItemsSource = new[] { "RightCenter", "LeftCenter", "TopLeft", "BottomLeft", "BottomRight" };
         MeterStyleBox.ItemsSource = new[] { "Fill", "Line" };
         WheelStepBox.ItemsSource = new[] { 1, 2, 5 };
         PresetCountBox.ItemsSource = new[] { 2, 3 };
@@ -99,12 +98,12 @@ public partial class SettingsWindow : Window
         Apply(settings.OutputDeviceLabels, _outputs, row => row.Label);
         Apply(settings.OutputDeviceBadges, _outputs, row => row.Badge.Key == "Auto" ? null : row.Badge.Key);
         Apply(settings.OutputCustomIconPaths, _outputs, row => row.CustomIconPath);
-        settings.OutputDeviceOrder = AppSettings.MergeDeviceOrder(settings.OutputDeviceOrder, _outputs.Select(row => row.Id).ToList());
+        settings.OutputDeviceOrder = MergeOrder(settings.OutputDeviceOrder, _outputs);
         settings.ExcludedRecordingDeviceIds = Apply(settings.ExcludedRecordingDeviceIds, _microphones, row => !row.Show);
         Apply(settings.MicrophoneShortNames, _microphones, row => row.Label);
         Apply(settings.MicrophoneBadges, _microphones, row => row.Badge.Key == "Auto" ? null : row.Badge.Key);
         Apply(settings.MicrophoneCustomIconPaths, _microphones, row => row.CustomIconPath);
-        settings.MicrophoneDeviceOrder = AppSettings.MergeDeviceOrder(settings.MicrophoneDeviceOrder, _microphones.Select(row => row.Id).ToList());
+        settings.MicrophoneDeviceOrder = MergeOrder(settings.MicrophoneDeviceOrder, _microphones);
         try
         {
             _settings.Save(settings);
@@ -126,6 +125,13 @@ public partial class SettingsWindow : Window
             StatusText.Text = "Saved, but starting with Windows could not be updated: " + ex.Message;
         }
         LoadSettings();
+    }
+
+    // Listed ids are saved in the rows' order; ids of devices that are not listed keep their slots.
+    private static string[] MergeOrder(string[] saved, IEnumerable<DeviceRow> rows)
+    {
+        var listed = rows.Select(row => row.Id).ToList();
+        return AppSettings.MergeDeviceOrder([.. saved, .. listed.Except(saved, StringComparer.OrdinalIgnoreCase)], listed);
     }
 
     // Ids of devices that are not listed keep their saved state.
