@@ -51,8 +51,16 @@ public sealed class AudioDeviceService : IDisposable
 
     public int GetMasterVolumePercent()
     {
-        var volume = DefaultOutputVolume();
-        return volume == null ? -1 : (int)Math.Round(volume.GetMasterVolumeLevelScalar() * 100);
+        try
+        {
+            var volume = DefaultOutputVolume();
+            return volume == null ? -1 : (int)Math.Round(volume.GetMasterVolumeLevelScalar() * 100);
+        }
+        catch (COMException ex)
+        {
+            DiagnosticLog.Write("The volume could not be read.", ex);
+            return -1;
+        }
     }
 
     public Task SetMasterVolumeAsync(int percent) => Task.Run(() => SetVolume(_ => percent));
@@ -174,9 +182,12 @@ public sealed class AudioDeviceService : IDisposable
 
     private void SetVolume(Func<int, int> target)
     {
-        var volume = RequireDefaultOutputVolume();
-        var current = (int)Math.Round(volume.GetMasterVolumeLevelScalar() * 100);
-        volume.SetMasterVolumeLevelScalar(Math.Clamp(target(current), 0, 100) / 100f, 0);
+        lock (_volumeGate)
+        {
+            var volume = RequireDefaultOutputVolume();
+            var current = (int)Math.Round(volume.GetMasterVolumeLevelScalar() * 100);
+            volume.SetMasterVolumeLevelScalar(Math.Clamp(target(current), 0, 100) / 100f, 0);
+        }
     }
 
     private void FollowDefaultVolume()
