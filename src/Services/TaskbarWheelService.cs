@@ -85,5 +85,9 @@ internal sealed class TaskbarWheelService : IDisposable
         return className is "Shell_TrayWnd" or "Shell_SecondaryTrayWnd";
     }
 
-    public void Dispose() => SetEnabled(false);
+    public void Dispose()
+    {
+        _captureAll = false;
+        SetEnabled(false);
+    }
 }
