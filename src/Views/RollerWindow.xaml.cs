@@ -1874,6 +1874,7 @@ public partial class RollerWindow : Window
         _positioner.ForegroundChanged -= HandleForegroundChanged;
         _taskbarWheel.Wheel -= HandleTaskbarVolumeWheel;
         _hoverCloseTimer.Stop();
+        _batteryTimer.Stop();
         StopFullscreenRevealMonitoring();
         _media.StateChanged -= Media_StateChanged;
         _media.Dispose();
