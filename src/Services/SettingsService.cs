@@ -54,7 +54,14 @@ public sealed class SettingsService
             var json = File.ReadAllText(_settingsPath);
             var settings = JsonSerializer.Deserialize<AppSettings>(json, JsonOptions) ?? new AppSettings();
             settings.Normalize();
-            RemoveObsoleteAppearanceSettings(json);
+            try
+            {
+                RemoveObsoleteAppearanceSettings(json);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                DiagnosticLog.Write("Obsolete settings keys could not be removed.", ex);
+            }
             return settings;
         }
         catch
