@@ -1875,6 +1875,7 @@ public partial class RollerWindow : Window
         _taskbarWheel.Wheel -= HandleTaskbarVolumeWheel;
         _hoverCloseTimer.Stop();
         _batteryTimer.Stop();
+        _fullscreenExitTimer?.Stop();
         StopFullscreenRevealMonitoring();
         _media.StateChanged -= Media_StateChanged;
         _media.Dispose();
