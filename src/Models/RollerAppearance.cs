@@ -73,7 +73,7 @@ internal sealed record RollerAppearance(SolidColorBrush Background, SolidColorBr
             Freeze(new SolidColorBrush(accentColor)),
             Freeze(new SolidColorBrush(border)),
             Freeze(new SolidColorBrush(Neutral(light ? (byte)14 : (byte)22))),
-            radius, Math.Max(0, radius - 1 - 1), 1, borderWidth, design, FreezeBrush(chipGradient ?? new SolidColorBrush(chip)), Freeze(new SolidColorBrush(chipForeground)), Freeze(new SolidColorBrush(Neutral(light ? (byte)10 : (byte)16))), Freeze(new SolidColorBrush(Neutral(light ? (byte)28 : (byte)30))),
+            radius, Math.Max(0, radius - 2), 1, borderWidth, design, FreezeBrush(chipGradient ?? new SolidColorBrush(chip)), Freeze(new SolidColorBrush(chipForeground)), Freeze(new SolidColorBrush(Neutral(light ? (byte)10 : (byte)16))), Freeze(new SolidColorBrush(Neutral(light ? (byte)28 : (byte)30))),
             Freeze(new SolidColorBrush(settings.VolumeUsesAccent || settings.VolumeColor.Length == 0 ? accentColor : Parse(settings.VolumeColor))));
     }
 
