@@ -386,14 +386,13 @@ public partial class RollerWindow : Window
                 .Contains(device.Id, StringComparer.OrdinalIgnoreCase);
             var background = new Grid { Opacity = skipped ? 0.52 : 1 };
             var badgeBrush = active ? _appearance.ChipForeground : _appearance.Muted;
-            string glyph = device.Kind switch
+            string defaultGlyph = device.Kind switch
             {
                 AudioDeviceKind.Bluetooth => "\uE702",
                 AudioDeviceKind.Headphones => "\uE7F6",
                 AudioDeviceKind.Display => "\uE7F4",
                 _ => "\uE767"
             };
-            string defaultGlyph = glyph;
             var foundPreset = DeviceBadgePresets.ForOutput(
                 _settings.Current.OutputDeviceBadges.GetValueOrDefault(device.Id), device.Name);
             var icon = foundPreset.Key == "Auto"
@@ -423,7 +422,7 @@ public partial class RollerWindow : Window
                 {
                     panel.Children.Add(new TextBlock
                     {
-                        Text = (customLabel),
+                        Text = customLabel,
                         FontSize = 7,
                         FontWeight = FontWeights.SemiBold,
                         Foreground = badgeBrush,
@@ -453,7 +452,7 @@ public partial class RollerWindow : Window
                     foundPreset.Badge.Length >= 4 ? 11 : 13, customIconPath));
                 badgeWithLabel.Children.Add(new TextBlock
                 {
-                    Text = (customLabel),
+                    Text = customLabel,
                     FontSize = 9,
                     FontWeight = FontWeights.SemiBold,
                     Foreground = badgeBrush,
@@ -549,8 +548,7 @@ public partial class RollerWindow : Window
                     : " — hold to skip while scrolling");
             button.Style = (Style)FindResource("DeviceButtonStyle");
             button.Margin = new Thickness(2, 0, 2, 0);
-            var buttonForAutomation = button;
-            buttonForAutomation.SetValue(AutomationProperties.NameProperty,
+            button.SetValue(AutomationProperties.NameProperty,
                 device.Name +
                 (icon.Key == "Auto" ? "" : ", " + icon.Label + " icon") +
                 (showConnectionType ? $", {device.Kind} connection" : "") +
@@ -734,9 +732,8 @@ public partial class RollerWindow : Window
             foreach (UIElement tile in DeviceTiles.Children) { tile.BeginAnimation(UIElement.OpacityProperty, null); tile.RenderTransform = Transform.Identity; }
             return;
         }
-        var fadeMotion = new DoubleAnimation(0.62, 1, TimeSpan.FromMilliseconds(180));
-        fadeMotion.EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut };
-        var fade = fadeMotion;
+        var fade = new DoubleAnimation(0.62, 1, TimeSpan.FromMilliseconds(180));
+        fade.EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut };
         if (_settings.Current.DeviceButtonsMode && _currentIndex >= 0 && _currentIndex < DeviceTiles.Children.Count)
             DeviceTiles.Children[_currentIndex].BeginAnimation(UIElement.OpacityProperty, fade);
         else
