@@ -1746,11 +1746,11 @@ public partial class RollerWindow : Window
             _draggingVolume || _fullscreenMenuOpen)
             return;
         _fullscreenFadeOutActive = true;
-        var completion = new DoubleAnimation(Opacity, 0, TimeSpan.FromMilliseconds(180))
+        var fadeOut = new DoubleAnimation(Opacity, 0, TimeSpan.FromMilliseconds(180))
         {
             FillBehavior = FillBehavior.Stop
         };
-        completion.Completed += (_, _) =>
+        fadeOut.Completed += (_, _) =>
         {
             if (!_fullscreenFadeOutActive) return;
             _fullscreenFadeOutActive = false;
@@ -1761,7 +1761,7 @@ public partial class RollerWindow : Window
             _fullscreenRevealVisible = false;
             _positioner.Placement = _settings.Current.Placement;
         };
-        BeginAnimation(OpacityProperty, completion, HandoffBehavior.SnapshotAndReplace);
+        BeginAnimation(OpacityProperty, fadeOut, HandoffBehavior.SnapshotAndReplace);
     }
 
     private void CancelFullscreenFadeOut()
