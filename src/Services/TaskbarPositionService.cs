@@ -255,7 +255,7 @@ public sealed class TaskbarPositionService : IDisposable
     // left-slot reading and repositions once.
     private void QueueLeftSlotRefresh()
     {
-        string placement = Placement; if (_disposed || placement != "TaskbarLeft" && placement != "TaskbarAuto") return;
+        if (_disposed || Placement != "TaskbarLeft" && Placement != "TaskbarAuto") return;
         if (_leftSlotTimer == null)
         {
             _leftSlotTimer = new System.Windows.Threading.DispatcherTimer(
