@@ -64,7 +64,7 @@ public sealed class TrayIconService : IDisposable
 
     private void OnDefaultChanged(object? sender, EventArgs e)
     {
-        _roller.Dispatcher.BeginInvoke(new Func<string>(() => _notifyIcon.Text = BuildTooltip()));
+        _roller.Dispatcher.BeginInvoke(new Action(() => _notifyIcon.Text = BuildTooltip()));
     }
 
     private void Settings_SettingsChanged(object? sender, EventArgs e)
